@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+
+namespace talrivan.Data.DTOs.Actions
+{
+    /// <summary>
+    /// Releases a VELDAZO lock; both id and token are required.
+    /// </summary>
+    public class DTOActionVELDAZORelease : DTOActionBase
+    {
+        public const string ACTION_KEY = "release-veldazo-lock";
+
+        [JsonProperty("id", Required = Required.Always)]
+        public string Id { get; set; }
+
+        [JsonProperty("token", Required = Required.Always)]
+        public string Token { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+using Newtonsoft.Json;
+
+namespace talrivan.Devices
+{
+	/// <summary>
+	/// Lowercase EnumMember names are the serialized form.
+	/// </summary>
+	public enum ValueType
+	{
+		[EnumMember(Value = "absolute")]
+		Absolute,
+		[EnumMember(Value = "relative")]
+		Relative
+	}
+}

@@ -1,0 +1,110 @@
+using talrivan.Logging;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace talrivan.SystemComm.VeldazoLocking
+{
+    /// <summary>
+    /// Serializes VELDAZO lock requests through one background thread that holds a machine-wide mutex
+    /// for one token at a time, in arrival order.
+    /// </summary>
+    public class VeldazoLockManagement : IVeldazoLockManagement
+    {
+        /// <summary>
+        /// Concurrent queue for locking the VELDAZO channel.
+        /// </summary>
+        private BlockingCollection<string> veldazoLockRequests;
+
+        /// <summary>
+        /// Dictionary storing ManualResetEvents that are used to release the lock for a given id.
+        /// </summary>
+        private ConcurrentDictionary<string, ManualResetEvent> releaseVeldazoLockRequestsResetEvents;
+
+        /// <summary>
+        /// Called once the lock is acquired, most likely from a non-UI thread.
+        /// </summary>
+        public Action<string> OnLockAcquired { get; set; }
+
+        private ILogReporter logReporter;
+
+        public VeldazoLockManagement(ILogReporter logReporter)
+        {
+            this.logReporter = logReporter;
+
+            veldazoLockRequests = new BlockingCollection<string>();
+            releaseVeldazoLockRequestsResetEvents = new ConcurrentDictionary<string, ManualResetEvent>();
+
+            Task.Factory.StartNew(() => { InternalLoop(); });
+        }
+                
+        /// <summary>
+        /// The release event is created before queuing, so a release that arrives before the lock
+        /// is granted is remembered and the lock is dropped right after it is acquired.
+        /// </summary>
+        public void AcquireVeldazoLock(string id)
+        {
+            if (!releaseVeldazoLockRequestsResetEvents.ContainsKey(id))
+            {
+                releaseVeldazoLockRequestsResetEvents[id] = new ManualResetEvent(false);
+            }
+
+            veldazoLockRequests.Add(id);
+        }
+
+        /// <summary>
+        /// Throws if the id has no pending or held lock.
+        /// </summary>
+        public void ReleaseVeldazoLock(string id)
+        {
+            releaseVeldazoLockRequestsResetEvents[id].Set();
+        }
+
+        private void InternalLoop()
+        {
+            try
+            {
+                var mutex = new Mutex(false, "Global\\Fenlario_GNProtocolSyncMutex");
+
+                while (true)
+                {
+                    // Blocks until a request arrives; later tokens wait here until the current
+                    // token is released.
+                    var releaseToken = veldazoLockRequests.Take();
+
+                    try
+                    {
+                        mutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException) { }
+
+                    OnLockAcquired(releaseToken);
+
+                    if (!releaseVeldazoLockRequestsResetEvents.ContainsKey(releaseToken))
+                    {
+                        releaseVeldazoLockRequestsResetEvents[releaseToken] = new ManualResetEvent(false);
+                    }
+
+                    // The mutex is held, and every queued request waits, until ReleaseVeldazoLock sets
+                    // this token's event.
+                    releaseVeldazoLockRequestsResetEvents[releaseToken].WaitOne();
+
+                    ManualResetEvent value;
+                    releaseVeldazoLockRequestsResetEvents.TryRemove(releaseToken, out value);
+
+                    // The mutex has thread affinity, so it must be released on this same loop
+                    // thread that acquired it.
+                    mutex.ReleaseMutex();
+                }
+            }
+            catch (Exception ex)
+            {
+                logReporter.Error(ex);
+                System.Diagnostics.Debugger.Break();
+            }
+        }
+    }
+}
