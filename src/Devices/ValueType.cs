@@ -9,8 +9,8 @@ namespace talrivan.Devices
 	public enum ValueType
 	{
 		[EnumMember(Value = "absolute")]
-		Absolute,
+		absolute,
 		[EnumMember(Value = "relative")]
-		Relative
+		relative
 	}
 }
