@@ -41,6 +41,8 @@ namespace talrivan.SoftphoneIntegration
                 try
                 {
                     sharedSoftphoneInfo.IsInFocus = value;
+                    // This client's own change is the last known focus, so only a later change is sent.
+                    lastIsInFocusState = value;
                 }
                 catch (Exception ex)
                 {
