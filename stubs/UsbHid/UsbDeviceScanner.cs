@@ -18,6 +18,7 @@ namespace UsbDeviceScanner
         /// The devices present, by file path.
         /// </summary>
         private readonly Dictionary<string, UsbHidDeviceInfo> devices = new Dictionary<string, UsbHidDeviceInfo>();
+        private string folder;
         private Timer timer;
 
         public event Action<UsbHidDeviceInfo> FenlarioUsbHidDeviceAdded;
@@ -30,6 +31,7 @@ namespace UsbDeviceScanner
 
         public void Start()
         {
+            folder = Environment.GetEnvironmentVariable("USB_HID_STUB_DIR");
             Scan(false);
             AttachedFenlarioHidDevices = devices.Values.ToList();
             timer = new Timer(_ => Scan(true), null, ScanMilliseconds, ScanMilliseconds);
@@ -39,7 +41,6 @@ namespace UsbDeviceScanner
         {
             lock (devices)
             {
-                var folder = Environment.GetEnvironmentVariable("USB_HID_STUB_DIR");
                 var present = string.IsNullOrEmpty(folder) || !Directory.Exists(folder) ? new string[0] : Directory.GetFiles(folder, "*.json");
 
                 foreach (var path in devices.Keys.Except(present).ToList())
