@@ -41,7 +41,16 @@ namespace UsbDeviceScanner
         {
             lock (devices)
             {
-                var present = string.IsNullOrEmpty(folder) || !Directory.Exists(folder) ? new string[0] : Directory.GetFiles(folder, "*.json");
+                string[] present;
+                try
+                {
+                    present = Directory.GetFiles(folder, "*.json");
+                }
+                catch (Exception)
+                {
+                    // No folder named, or none there: no devices.
+                    present = new string[0];
+                }
 
                 foreach (var path in devices.Keys.Except(present).ToList())
                 {
