@@ -104,7 +104,7 @@ namespace talrivan.Tests
         public void ShutdownOnInputEndOrSigtermUnregistersTheSoftphone(bool sigterm)
         {
             var id = Guid.NewGuid();
-            var key = $@"Software\Fenlario\SDK\FenlarioHidTelephonySdkClients\{id:B}";
+            var key = SoftphoneTests.Key(id);
             using (var run = new ProgramRun())
             {
                 run.Send("set-softphone-info", "A1", new { id, name = "Phone" });
