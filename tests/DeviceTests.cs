@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using talrivan.Data;
 using talrivan.Data.Deserialization;
 using talrivan.Data.Serialization;
@@ -15,6 +16,17 @@ namespace talrivan.Tests
     public class DeviceTests
     {
         const string A1 = ProgramRun.IdPrefix + "A1";
+
+        /// <summary>
+        /// Adds a device whose first collection declares no usages, so its usage lists are null.
+        /// </summary>
+        static void AddDeviceWithAnEmptyCollectionFirst(ProgramRun run, string serial)
+        {
+            var device = JObject.Parse(ProgramRun.Device(serial));
+            ((JArray)device["collections"]).Insert(0, new JObject { ["mainUsagePage"] = 0x0c, ["devicePath"] = $"hid#{serial}&empty" });
+            File.WriteAllText(run.DevicePath(serial), device.ToString());
+            run.Next("attach");
+        }
 
         [Fact]
         public void AttachForADeviceAtStartAndOneAddedLater()
@@ -76,15 +88,20 @@ namespace talrivan.Tests
             using (var run = new ProgramRun("A1"))
             {
                 run.Next("attach");
-                run.Send("hid-output", "A1", new { usagePage = 8, usage = 9, value = 1 });
-                run.Send("hid-output", "A1", new { usagePage = 255, usage = 1, value = new[] { 1, 2, 257, 4 } });
-                run.Send("set-hid-feature", "A1", new { usagePage = 11, usage = 42, value = 1 });
-                run.Send("hid-output", "A1", new { usagePage = 8, usage = 9, value = 0 });
+                AddDeviceWithAnEmptyCollectionFirst(run, "C3");
+                foreach (var serial in new[] { "A1", "C3" })
+                {
+                    run.Send("hid-output", serial, new { usagePage = 8, usage = 9, value = 1 });
+                    run.Send("hid-output", serial, new { usagePage = 255, usage = 1, value = new[] { 1, 2, 257, 4 } });
+                    run.Send("set-hid-feature", serial, new { usagePage = 11, usage = 42, value = 1 });
+                    run.Send("hid-output", serial, new { usagePage = 8, usage = 9, value = 0 });
+                }
                 run.Send("{}");
                 Assert.Equal("log", (string)run.Next("log")["event"]);
 
-                Assert.Equal(new[] { "button-output 11 8 9 1", "value-output 11 255 1 1 2 1 4", "feature 11 11 42 1", "button-output 11 8 9 0" },
-                    File.ReadAllLines(run.DevicePath("A1") + ".output"));
+                Assert.All(new[] { "A1", "C3" }, serial => Assert.Equal(
+                    new[] { "button-output 11 8 9 1", "value-output 11 255 1 1 2 1 4", "feature 11 11 42 1", "button-output 11 8 9 0" },
+                    File.ReadAllLines(run.DevicePath(serial) + ".output")));
             }
         }
 
@@ -94,14 +111,16 @@ namespace talrivan.Tests
             using (var run = new ProgramRun("A1"))
             {
                 run.Next("attach");
+                AddDeviceWithAnEmptyCollectionFirst(run, "C3");
                 run.Send("request-hid-feature", "A1", new { token = "before", usagePage = 11, usage = 42 });
                 run.Send("set-hid-feature", "A1", new { usagePage = 11, usage = 42, value = 1 });
                 run.Send("request-hid-feature", "A1", new { token = "after", usagePage = 11, usage = 42 });
+                run.Send("request-hid-feature", "C3", new { token = "empty-first", usagePage = 11, usage = 42 });
                 run.Send("request-hid-feature", "X9", new { token = "unknown", usagePage = 11, usage = 42 });
                 run.Send("request-call-lock", "A1");
 
                 var events = run.Until("response-call-lock");
-                Assert.Equal(new[] { "before 0", "after 1" },
+                Assert.Equal(new[] { "before 0", "after 1", "empty-first 0" },
                     events.Where(e => (string)e["event"] == "response-hid-feature").Select(e => $"{e["token"]} {e["value"]}"));
                 Assert.Single(events, e => (string)e["event"] == "log");
             }

@@ -228,7 +228,7 @@ namespace talrivan.Devices
                 // This picks the first top-level collection that declares the matching output
                 // button usage. If none matches, collection is null and the call throws into the
                 // catch block.
-                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputButtonUsages, (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
+                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 // The collection's main usage page is passed along with the usage, so the report
                 // goes out on the collection that declares it.
                 device.SetHidButtonOutput((int)collection.MainUsagePage, usagePage, usage, value);
@@ -249,7 +249,7 @@ namespace talrivan.Devices
                 UsbHidDevice.UsbHidDevice device = this.devices.FirstOrDefault(d => d.DeviceInstanceId == id);
                 // Same lookup as for buttons but over OutputValueUsages. The byte array is passed
                 // through without checking its length against ReportSize.
-                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputValueUsages, (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
+                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputValueUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 device.SetHidValueArrayOutput((int)collection.MainUsagePage, usagePage, usage, ba);
             }
             catch (Exception ex)
@@ -268,7 +268,7 @@ namespace talrivan.Devices
                 UsbHidDevice.UsbHidDevice device = this.devices.FirstOrDefault(d => d.DeviceInstanceId == id);
                 // Only feature button usages are searched, so feature value usages cannot be set
                 // through this method.
-                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages, (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
+                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 device.SetHidButtonFeature((int)collection.MainUsagePage, usagePage, usage, value);
             }
             catch (Exception ex)
@@ -285,7 +285,7 @@ namespace talrivan.Devices
             try
             {
                 UsbHidDevice.UsbHidDevice device = this.devices.FirstOrDefault(d => d.DeviceInstanceId == id);
-                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages, (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
+                ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 // null is the only failure signal. An unknown id, an unknown usage or a device
                 // error all look the same to the caller.
                 return device.GetHidButtonFeature((int)collection.MainUsagePage, usagePage, usage);
