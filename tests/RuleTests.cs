@@ -65,10 +65,10 @@ namespace talrivan.Tests
         /// <summary>
         /// Runs the input loop over these bytes until it ends.
         /// </summary>
-        static List<string> ReadInput(byte[] input, Log log)
+        static List<string> ReadInput(byte[] input, Log log, bool byteByByte = false)
         {
             var ended = new ManualResetEvent(false);
-            var transport = new MessagingTransport(() => new MemoryStream(input), () => new MemoryStream(), ended);
+            var transport = new MessagingTransport(() => byteByByte ? new ByteByByteStream(input) : new MemoryStream(input), () => new MemoryStream(), ended);
             transport.SetLogReporter(log);
             var inputs = new List<string>();
             transport.OnInput = inputs.Add;
@@ -77,12 +77,24 @@ namespace talrivan.Tests
             return inputs;
         }
 
-        [Fact]
-        public void InputFramesAreReadUntilTheStreamEnds()
+        /// <summary>
+        /// A pipe whose writer sends one byte at a time.
+        /// </summary>
+        class ByteByByteStream : MemoryStream
+        {
+            public ByteByByteStream(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void InputFramesAreReadUntilTheStreamEnds(bool byteByByte)
         {
             var longest = new string('x', 10 * 1024);
             var log = new Log();
-            Assert.Equal(new[] { "{\"a\":\"é\"}", longest }, ReadInput(Frame("{\"a\":\"é\"}").Concat(Frame(longest)).ToArray(), log));
+            Assert.Equal(new[] { "{\"a\":\"é\"}", longest }, ReadInput(Frame("{\"a\":\"é\"}").Concat(Frame(longest)).ToArray(), log, byteByByte));
             Assert.Empty(log.Errors);
         }
 

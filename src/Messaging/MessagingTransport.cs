@@ -57,11 +57,17 @@ namespace talrivan.Messaging
                 try
                 {
                     var prefixBuffer = new byte[4];
-                    // A single Read may return fewer than 4 bytes; that, including end of stream,
-                    // ends the input loop.
-                    if (inStream.Read(prefixBuffer, 0, 4) != 4)
+                    // A single Read may return fewer than 4 bytes, so it loops like the message
+                    // read below; end of stream before all 4 ends the input loop.
+                    var prefixOffset = 0;
+                    while (prefixOffset < 4)
                     {
-                        throw new InvalidOperationException("Unable to read mandatory prefix of 4 bytes.");
+                        var prefixRead = inStream.Read(prefixBuffer, prefixOffset, 4 - prefixOffset);
+                        if (prefixRead <= 0)
+                        {
+                            throw new InvalidOperationException("Unable to read mandatory prefix of 4 bytes.");
+                        }
+                        prefixOffset += prefixRead;
                     }
                     var messageLength = BitConverter.ToInt32(prefixBuffer, 0);
                     // Lengths above 10240 bytes or below zero end the loop so a corrupt prefix
