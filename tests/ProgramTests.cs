@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -69,6 +70,28 @@ namespace talrivan.Tests
                 run.Send("release-veldazo-lock", "A1", new { token = "t1" });
                 Assert.Equal("t2", (string)run.Next("response-veldazo-lock")["token"]);
             }
+        }
+
+        [Fact]
+        public void VeldazoLockGoesOnAfterACallbackThatThrows()
+        {
+            var log = new Log();
+            var acquired = new BlockingCollection<string>();
+            var locks = new VeldazoLockManagement(log);
+            locks.OnLockAcquired = token =>
+            {
+                acquired.Add(token);
+                if (token == "t1") throw new InvalidOperationException();
+            };
+            locks.AcquireVeldazoLock("t1");
+            locks.AcquireVeldazoLock("t2");
+            Assert.True(acquired.TryTake(out var first, 10000));
+            locks.ReleaseVeldazoLock("t1");
+
+            Assert.True(acquired.TryTake(out var second, 10000));
+            Assert.Equal("t1 t2", $"{first} {second}");
+            Assert.Single(log.Errors);
+            locks.ReleaseVeldazoLock("t2");
         }
 
         [Fact]

@@ -81,7 +81,16 @@ namespace talrivan.SystemComm.VeldazoLocking
                     }
                     catch (AbandonedMutexException) { }
 
-                    OnLockAcquired(releaseToken);
+                    // A callback that is unset or throws is logged, so the loop goes on and the
+                    // release of this token still frees the mutex.
+                    try
+                    {
+                        OnLockAcquired(releaseToken);
+                    }
+                    catch (Exception ex)
+                    {
+                        logReporter.Error(ex);
+                    }
 
                     if (!releaseVeldazoLockRequestsResetEvents.ContainsKey(releaseToken))
                     {
