@@ -101,7 +101,7 @@ namespace talrivan.SoftphoneIntegration
                 lastIsInFocusState = sharedSoftphoneInfo.IsInFocus;
 
                 // The braced GUID form here must match the key name DisconnectClient deletes.
-                Registry.CurrentUser.CreateSubKey(string.Format(@"Software\Fenlario\SDK\FenlarioHidTelephonySdkClients\{0}", id.ToString("B")));
+                Registry.CurrentUser.CreateSubKey(string.Format(@"Software\Fenlario\SDK\FenlarioHidTelephonySdkClients\{0}", id.ToString("B"))).Dispose();
 
             }
 

@@ -61,6 +61,7 @@ namespace talrivan.SystemComm.CallLocking
                 // Named semaphore wasn't created because it already exists.
                 try
                 {
+                    semaphore.Dispose();
                     semaphore = Semaphore.OpenExisting(semName);
                 }
                 catch (WaitHandleCannotBeOpenedException)
@@ -106,6 +107,10 @@ namespace talrivan.SystemComm.CallLocking
                     // Only acquired semaphores are stored, so the dictionary lists exactly the
                     // locks this process holds.
                     deviceSemaphores.Add(deviceId, semaphore);
+                }
+                else if (!deviceSemaphores.ContainsKey(deviceId))
+                {
+                    semaphore.Dispose();
                 }
 
                 return result;
