@@ -231,7 +231,7 @@ namespace talrivan.Devices
                 ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 // The collection's main usage page is passed along with the usage, so the report
                 // goes out on the collection that declares it.
-                device.SetHidButtonOutput((int)collection.MainUsagePage, usagePage, usage, value);
+                device.SetHidButtonOutput(collection.MainUsagePage, usagePage, usage, value);
             }
             catch (Exception ex)
             {
@@ -250,7 +250,7 @@ namespace talrivan.Devices
                 // Same lookup as for buttons but over OutputValueUsages. The byte array is passed
                 // through without checking its length against ReportSize.
                 ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.OutputValueUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
-                device.SetHidValueArrayOutput((int)collection.MainUsagePage, usagePage, usage, ba);
+                device.SetHidValueArrayOutput(collection.MainUsagePage, usagePage, usage, ba);
             }
             catch (Exception ex)
             {
@@ -269,7 +269,7 @@ namespace talrivan.Devices
                 // Only feature button usages are searched, so feature value usages cannot be set
                 // through this method.
                 ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
-                device.SetHidButtonFeature((int)collection.MainUsagePage, usagePage, usage, value);
+                device.SetHidButtonFeature(collection.MainUsagePage, usagePage, usage, value);
             }
             catch (Exception ex)
             {
@@ -288,7 +288,7 @@ namespace talrivan.Devices
                 ITopLevelCollection collection = device.TopLevelCollections.SelectMany(t => t.FeatureButtonUsages ?? Enumerable.Empty<HidUsageInfo>(), (t, u) => new { t, u }).Where(b => b.u.UsagePage == usagePage && b.u.Usage == usage).Select(b => b.t).FirstOrDefault();
                 // null is the only failure signal. An unknown id, an unknown usage or a device
                 // error all look the same to the caller.
-                return device.GetHidButtonFeature((int)collection.MainUsagePage, usagePage, usage);
+                return device.GetHidButtonFeature(collection.MainUsagePage, usagePage, usage);
             }
             catch (Exception ex)
             {
