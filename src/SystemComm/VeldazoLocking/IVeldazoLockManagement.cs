@@ -10,13 +10,13 @@ namespace talrivan.SystemComm.VeldazoLocking
         /// <summary>
         /// Acquire the lock in VELDAZO.
         /// </summary>
-        /// <param name="id">The device Id</param>
-        void AcquireVeldazoLock(string id);
+        /// <param name="token">The token of this request</param>
+        void AcquireVeldazoLock(string token);
         /// <summary>
         /// Release a currently held lock.
         /// </summary>
-        /// <param name="id">The device Id</param>
-        void ReleaseVeldazoLock(string id);
+        /// <param name="token">The token of the lock</param>
+        void ReleaseVeldazoLock(string token);
         /// <summary>
         /// Action for return event when VELDAZO lock acquired.
         /// </summary>

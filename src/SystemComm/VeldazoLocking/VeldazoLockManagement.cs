@@ -20,7 +20,7 @@ namespace talrivan.SystemComm.VeldazoLocking
         private BlockingCollection<string> veldazoLockRequests;
 
         /// <summary>
-        /// Dictionary storing ManualResetEvents that are used to release the lock for a given id.
+        /// Dictionary storing ManualResetEvents that are used to release the lock for a given token.
         /// </summary>
         private ConcurrentDictionary<string, ManualResetEvent> releaseVeldazoLockRequestsResetEvents;
 
@@ -45,22 +45,22 @@ namespace talrivan.SystemComm.VeldazoLocking
         /// The release event is created before queuing, so a release that arrives before the lock
         /// is granted is remembered and the lock is dropped right after it is acquired.
         /// </summary>
-        public void AcquireVeldazoLock(string id)
+        public void AcquireVeldazoLock(string token)
         {
-            if (!releaseVeldazoLockRequestsResetEvents.ContainsKey(id))
+            if (!releaseVeldazoLockRequestsResetEvents.ContainsKey(token))
             {
-                releaseVeldazoLockRequestsResetEvents[id] = new ManualResetEvent(false);
+                releaseVeldazoLockRequestsResetEvents[token] = new ManualResetEvent(false);
             }
 
-            veldazoLockRequests.Add(id);
+            veldazoLockRequests.Add(token);
         }
 
         /// <summary>
-        /// Throws if the id has no pending or held lock.
+        /// Throws if the token has no pending or held lock.
         /// </summary>
-        public void ReleaseVeldazoLock(string id)
+        public void ReleaseVeldazoLock(string token)
         {
-            releaseVeldazoLockRequestsResetEvents[id].Set();
+            releaseVeldazoLockRequestsResetEvents[token].Set();
         }
 
         private void InternalLoop()
