@@ -57,9 +57,7 @@ namespace talrivan.Logging
                     Level = level.ToString().ToLower()
                 };
 
-                var serializedString = dataHelper.SerializeEvent(log);
-
-                messagingTransport.Output(serializedString);
+                messagingTransport.Output(dataHelper.SerializeEvent(log));
             }
             catch(Exception)
             {

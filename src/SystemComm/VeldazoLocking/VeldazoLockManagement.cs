@@ -101,8 +101,7 @@ namespace talrivan.SystemComm.VeldazoLocking
                     // this token's event.
                     releaseVeldazoLockRequestsResetEvents[releaseToken].WaitOne();
 
-                    ManualResetEvent value;
-                    releaseVeldazoLockRequestsResetEvents.TryRemove(releaseToken, out value);
+                    releaseVeldazoLockRequestsResetEvents.TryRemove(releaseToken, out _);
 
                     // The mutex has thread affinity, so it must be released on this same loop
                     // thread that acquired it.
