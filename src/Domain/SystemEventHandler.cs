@@ -11,9 +11,9 @@ using talrivan.Data.DTOs.Events;
 namespace talrivan.Domain
 {
     /// <summary>
-    /// Turns system power-mode changes, call-lock acquisitions and app start-up into JSON events
-    /// and hands them to the messaging transport. Dispose must be called to detach from the static
-    /// SystemEvents hook.
+    /// Turns system power-mode changes, VELDAZO lock acquisitions and app start-up into JSON
+    /// events and hands them to the messaging transport. Dispose must be called to detach from the
+    /// static SystemEvents hook.
     /// </summary>
     public class SystemEventHandler : IDisposable
     {
@@ -70,13 +70,13 @@ namespace talrivan.Domain
         }
 
         /**
-         * EVENT: A call lock was acquired
+         * EVENT: A VELDAZO lock was acquired
          * 
          * @param token the unique event token for this lock
          */
         private void OnVeldazoLockAcquired(string token)
         {
-            /* Create a new event object for the call lock notification */
+            /* Create a new event object for the VELDAZO lock notification */
             var content = new DTOEventVeldazoLockAcquired()
             {
                 Token = token
